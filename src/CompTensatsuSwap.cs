@@ -60,8 +60,8 @@ namespace TensatsuStarblade
 
             yield return new Command_Action
             {
-                defaultLabel = Props.actionLabel,
-                defaultDesc = Props.actionDescription,
+                defaultLabel = Props.buttonLabel,
+                defaultDesc = Props.buttonDesc,
                 icon = icon,
                 action = delegate
                 {
