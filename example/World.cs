@@ -26,6 +26,7 @@ namespace TensatsuStarblade.Example
         {
             Find.Maps.Clear();
             Find.Maps.Add(map);
+            Verse.Sound.Sustainer.Playing.ToList().ForEach(s => s.End());
             wielder = MakePawn("Kaede", 12, new IntVec3(10, 0, 10));
             foe = MakePawn("Ronin", 6, new IntVec3(11, 0, 10));
             wielder.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("TensatsuStarblade_Sheathed")));
