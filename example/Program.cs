@@ -38,7 +38,7 @@ namespace TensatsuStarblade.Example
 
         private static void Run(World world, string[] words)
         {
-            int before = Messages.LiveMessages.Count();
+            var before = Messages.LiveMessages.ToList();
             Pawn pawn = words.Length > 1 && words[1] == "foe" ? world.foe : world.wielder;
 
             switch (words[0])
@@ -71,7 +71,7 @@ namespace TensatsuStarblade.Example
                     throw new FormatException();
             }
 
-            foreach (Message message in Messages.LiveMessages.Skip(before)) Console.WriteLine("Message: " + message.text);
+            foreach (Message message in Messages.LiveMessages.Except(before)) Console.WriteLine("Message: " + message.text);
         }
 
         private static void PrintStatus(World world, Pawn pawn)

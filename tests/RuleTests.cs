@@ -134,7 +134,6 @@ namespace TensatsuStarblade.Tests
             other.Tick(1);
             Assert.Empty(Sustainer.Playing);
 
-            other.wielder.equipment.Primary?.Destroy();
             other.wielder.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("TensatsuStarblade_Drawn")));
             TensatsuMusicTracker.Start(other.wielder, DefDatabase<SoundDef>.GetNamed("TensatsuStarblade_DrawMusic"));
             other.wielder.Kill(null);
