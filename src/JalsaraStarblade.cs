@@ -8,7 +8,7 @@
  * attacker. A victim that dies is erased: memories, relations, letters and live messages are
  * stripped, corpses are destroyed, and the delayed tracker repeats the stripping for 600 ticks
  * from the tick hook. Per-pawn cooldown and music state live in static dictionaries keyed by
- * thingIDNumber.
+ * thingIDNumber; cooldowns and sweeps are dropped when another game's TickManager takes over.
  */
 using System;
 using System.Collections;
@@ -95,12 +95,27 @@ namespace TensatsuStarblade
     }
 
     /// <summary>
-    /// Stores the absolute game tick at which each pawn may draw again, keyed by thingIDNumber.
+    /// Stores the absolute game tick at which each pawn may draw again, keyed by thingIDNumber,
+    /// for the game whose TickManager set them.
     /// </summary>
     public static class TensatsuCooldownTracker
     {
         private static readonly Dictionary<int, int> nextDrawTickByPawnId =
             new Dictionary<int, int>();
+
+        private static TickManager entriesTickManager;
+
+        /// <summary>
+        /// A new or loaded game brings its own TickManager and tick count, so entries set in
+        /// another game are dropped before any use.
+        /// </summary>
+        private static void DropEntriesOfOtherGame()
+        {
+            if (entriesTickManager == Find.TickManager) return;
+
+            nextDrawTickByPawnId.Clear();
+            entriesTickManager = Find.TickManager;
+        }
 
         /// <summary>
         /// Example: a cooldown of 2500 set at tick 1000 stores 3500; at tick 3000 this returns 500,
@@ -110,6 +125,7 @@ namespace TensatsuStarblade
         {
             if (pawn == null) return 0;
 
+            DropEntriesOfOtherGame();
             int pawnId = pawn.thingIDNumber;
             int nextTick;
             if (!nextDrawTickByPawnId.TryGetValue(pawnId, out nextTick))
@@ -126,6 +142,7 @@ namespace TensatsuStarblade
             // of clearing it.
             if (pawn == null || cooldownTicks <= 0) return;
 
+            DropEntriesOfOtherGame();
             nextDrawTickByPawnId[pawn.thingIDNumber] =
                 Find.TickManager.TicksGame + cooldownTicks;
         }
@@ -584,10 +601,25 @@ namespace TensatsuStarblade
         private static readonly List<ErasureRequest> requests =
             new List<ErasureRequest>();
 
+        private static TickManager requestsTickManager;
+
+        /// <summary>
+        /// A new or loaded game brings its own TickManager, so requests for pawns of another game
+        /// are dropped before any use.
+        /// </summary>
+        private static void DropRequestsOfOtherGame()
+        {
+            if (requestsTickManager == Find.TickManager) return;
+
+            requests.Clear();
+            requestsTickManager = Find.TickManager;
+        }
+
         public static void Register(Pawn target)
         {
             if (target == null) return;
 
+            DropRequestsOfOtherGame();
             int now = Find.TickManager.TicksGame;
 
             // Any earlier request for the same pawn is dropped, so registering again restarts the
@@ -611,6 +643,8 @@ namespace TensatsuStarblade
         public static void Tick()
         {
             if (requests.Count == 0) return;
+
+            DropRequestsOfOtherGame();
 
             // Sweeps run only on ticks divisible by 30 because each sweep walks every pawn and the
             // letter and message lists.
