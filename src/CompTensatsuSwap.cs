@@ -231,7 +231,7 @@ namespace TensatsuStarblade
 
             // The branch depends on the target def's name, so any other target def, including
             // unrelated ones, follows the sheathing path.
-            if (Props.targetWeaponDef.defName == "TensatsuStarblade_Drawn")
+            if (Props.targetWeaponDef.defName == TensatsuUtility.DrawnWeaponDefName)
             {
                 Messages.Message(
                     "나를 지우며, 너를 지운다.",
@@ -244,8 +244,8 @@ namespace TensatsuStarblade
 
                 if (pawn.needs != null && pawn.needs.mood != null)
                 {
-                    // Mood is set to 0.01, just above empty.
-                    pawn.needs.mood.CurLevel = 0.01f;
+                    // Mood is set just above empty, the level the tick patch then holds.
+                    pawn.needs.mood.CurLevel = TensatsuUtility.DrawnMoodLevel;
                 }
 
                 if (Props.drawSoundDef != null && pawn.Map != null)
