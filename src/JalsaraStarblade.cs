@@ -126,9 +126,8 @@ namespace TensatsuStarblade
             if (pawn == null) return 0;
 
             DropEntriesOfOtherGame();
-            int pawnId = pawn.thingIDNumber;
             int nextTick;
-            if (!nextDrawTickByPawnId.TryGetValue(pawnId, out nextTick))
+            if (!nextDrawTickByPawnId.TryGetValue(pawn.thingIDNumber, out nextTick))
             {
                 return 0;
             }
@@ -394,15 +393,13 @@ namespace TensatsuStarblade
         {
             if (Find.LetterStack == null) return;
 
-            Type letterStackType = Find.LetterStack.GetType();
             // The letter list is found by field name through AccessTools, and the function quietly
             // does nothing if the field is missing or not an IList.
-            FieldInfo lettersField = AccessTools.Field(letterStackType, "letters");
+            FieldInfo lettersField = AccessTools.Field(Find.LetterStack.GetType(), "letters");
 
             if (lettersField == null) return;
 
-            object lettersObj = lettersField.GetValue(Find.LetterStack);
-            IList lettersList = lettersObj as IList;
+            IList lettersList = lettersField.GetValue(Find.LetterStack) as IList;
 
             if (lettersList == null) return;
 
@@ -427,14 +424,12 @@ namespace TensatsuStarblade
 
         private static void RemoveMessagesContaining(string shortName, string fullName)
         {
-            Type messagesType = typeof(Messages);
-            FieldInfo liveMessagesField = AccessTools.Field(messagesType, "liveMessages");
+            FieldInfo liveMessagesField = AccessTools.Field(typeof(Messages), "liveMessages");
 
             if (liveMessagesField == null) return;
 
             // liveMessages is a static field, so GetValue takes null instead of an instance.
-            object messagesObj = liveMessagesField.GetValue(null);
-            IList messagesList = messagesObj as IList;
+            IList messagesList = liveMessagesField.GetValue(null) as IList;
 
             if (messagesList == null) return;
 
