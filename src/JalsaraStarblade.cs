@@ -817,7 +817,7 @@ namespace TensatsuStarblade
             // Zero or negative totals, such as fully blocked hits, cause neither scar nor cost.
             if (totalDamageDealt <= 0f) return;
 
-            // 만약 해당 피해가 일반 칼, 몽둥이 같은 동상무몽 무기로 가한 피해라면, 여기서 즉시 종료한다.
+            // Damage from any other weapon, such as an ordinary sword or club, ends here at once.
             if (dinfo.Weapon == null || !TensatsuUtility.IsDrawnWeapon(dinfo.Weapon)) return;
 
             Pawn target = Traverse.Create(__instance).Field("pawn").GetValue<Pawn>();
